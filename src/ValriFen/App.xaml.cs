@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ValriFen
+{
+    public partial class App : Application
+    {
+    }
+}
