@@ -185,12 +185,22 @@ namespace Cyrera
         }
 
         /// <summary>
-        /// Uses the current time to the second, so two products added within the same second get
-        /// the same barcode. Example: 2024-03-05 14:07:09 gives "20240305140709".
+        /// Uses the current time to the second. When a stored product already has that barcode, the
+        /// time moves on a second until the barcode is free. Example: 2024-03-05 14:07:09 gives
+        /// "20240305140709".
         /// </summary>
         string GenerateBarcode()
         {
-            return DateTime.Now.ToString("yyyyMMddHHmmss");
+            DateTime time = DateTime.Now;
+            string barcode = time.ToString("yyyyMMddHHmmss");
+
+            while (db.Products.Any(p => p.Barcode == barcode))
+            {
+                time = time.AddSeconds(1);
+                barcode = time.ToString("yyyyMMddHHmmss");
+            }
+
+            return barcode;
         }
 
         /// <summary>
