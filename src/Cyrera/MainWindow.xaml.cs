@@ -118,8 +118,7 @@ namespace Cyrera
 
         void AdminSearchBox_KeyUp(object sender, KeyEventArgs e)
         {
-            string search = AdminSearchBox.Text.Trim();
-            LoadAdminSearchResults(search);
+            LoadAdminSearchResults(AdminSearchBox.Text.Trim());
         }
 
         void AdminSearchResultsList_SelectionChanged(object sender, SelectionChangedEventArgs e)
